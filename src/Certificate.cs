@@ -14,6 +14,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Xml;
 using eSignXEngine;
+using Signature = eSignXEngine.Signature;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Windows.Forms;
@@ -670,6 +671,32 @@ namespace Com.Dalbero.Ca.Esign
         internal static bool downCert(string sUserNo, string sPwd)
         {
             bool bRtn = false;
+            Authority ATydl = new Authority(_SelectAddress);
+            XmlNode userXml = ATydl.GetUserInfoByUserName(sUserNo);
+
+            DataSet ds = new DataSet();
+            System.IO.StringReader xmlSR = new System.IO.StringReader(userXml.OuterXml);
+            XmlTextReader reader = new XmlTextReader(xmlSR);
+            reader.DtdProcessing = DtdProcessing.Prohibit;
+            ds.ReadXml(reader);
+
+            if (ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
+            {
+                string country = ds.Tables[0].Rows[0]["country"].ToString().Trim();
+                string city = ds.Tables[0].Rows[0]["city"].ToString().Trim();
+                string company = ds.Tables[0].Rows[0]["company"].ToString().Trim();
+                string dept = ds.Tables[0].Rows[0]["dept"].ToString().Trim();
+                string mail = ds.Tables[0].Rows[0]["mail"].ToString().Trim();
+                string realname = ds.Tables[0].Rows[0]["realname"].ToString().Trim();
+                string userIden = ds.Tables[0].Rows[0]["username"].ToString().Trim();
+                string UserType = "1";
+                DalberoCA_WSE_inner foxcs = new DalberoCA_WSE_inner(_SelectAddress);
+                string userCert = foxcs.getUserCert(country, userIden, city, company, dept, mail, realname, userIden, UserType, "1", sPwd);
+                if (!string.IsNullOrEmpty(userCert))
+                {
+                    bRtn = installCertBody(userIden, Convert.FromBase64String(userCert), sPwd);
+                }
+            }
             return bRtn;
 
         }
@@ -689,7 +716,7 @@ namespace Com.Dalbero.Ca.Esign
                 store =
                     new X509Store(StoreName.My, StoreLocation.CurrentUser);
 
-                store.Open(OpenFlags.MaxAllowed);
+                store.Open(OpenFlags.ReadWrite);
 
                 X509Certificate2Collection certs = store.Certificates;
                 for (int i = 0; i <= certs.Count - 1; i++)
@@ -871,7 +898,7 @@ namespace Com.Dalbero.Ca.Esign
                 byte[] bt = Convert.FromBase64String(sCertBase64);
                 X509Certificate2 cert = new X509Certificate2(bt, sPwd, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-                store.Open(OpenFlags.MaxAllowed);
+                store.Open(OpenFlags.ReadWrite);
 
                 //导入证书前先删除本地证书库中账号相同的证书，否则会导致导入的证书不能显示
                 string sUserName = cert.GetNameInfo(X509NameType.SimpleName, false).ToLower();
@@ -906,7 +933,7 @@ namespace Com.Dalbero.Ca.Esign
             try
             {
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-                store.Open(OpenFlags.MaxAllowed);
+                store.Open(OpenFlags.ReadWrite);
 
                 //导入证书前先删除本地证书库中账号相同的证书，否则会导致导入的证书不能显示
                 string sUserName = xCert.GetNameInfo(X509NameType.SimpleName, false).ToLower();
