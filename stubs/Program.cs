@@ -1,0 +1,30 @@
+// Stand-in servers (not the real ones): the eSign server (ESignWSE) and the CA server (Authority,
+// DalberoCA_WSE_inner) that the control calls, serving the SOAP contract of services.md on their own
+// data: the users in users.xml, the documents in documents/ (named by GUID), and what they record in data/.
+using SoapCore;
+using Stubs;
+
+var builder = WebApplication.CreateBuilder(args);
+builder.Services.AddSoapCore();
+builder.Services.AddSingleton<ESignWSE>();
+builder.Services.AddSingleton<Authority>();
+builder.Services.AddSingleton<DalberoCA_WSE_inner>();
+var app = builder.Build();
+var soap = (IApplicationBuilder)app;
+soap.UseSoapEndpoint<ESignWSE>(o => { o.Path = "/ESignWSE/esignwse.asmx"; o.SoapSerializer = SoapSerializer.XmlSerializer; o.EncoderOptions = new[] { new SoapEncoderOptions { MessageVersion = System.ServiceModel.Channels.MessageVersion.Soap11 } }; });
+soap.UseSoapEndpoint<Authority>(o => { o.Path = "/CAAuthority/Authority.asmx"; o.SoapSerializer = SoapSerializer.XmlSerializer; o.EncoderOptions = new[] { new SoapEncoderOptions { MessageVersion = System.ServiceModel.Channels.MessageVersion.Soap11 } }; });
+soap.UseSoapEndpoint<DalberoCA_WSE_inner>(o => { o.Path = "/CA_WSE_inner/DalberoCA_WSE_inner.asmx"; o.SoapSerializer = SoapSerializer.XmlSerializer; o.EncoderOptions = new[] { new SoapEncoderOptions { MessageVersion = System.ServiceModel.Channels.MessageVersion.Soap11 } }; });
+app.MapGet("/", () => "stand-in servers");
+app.Run();
+
+namespace Stubs
+{
+    /// <summary>Where the stand-in keeps its data.</summary>
+    static class Store
+    {
+        public static readonly string Root = Directory.GetCurrentDirectory();
+        public static string Documents => Path.Combine(Root, "documents");
+        public static string Data => Directory.CreateDirectory(Path.Combine(Root, "data")).FullName;
+        public static readonly object Lock = new object();
+    }
+}
