@@ -11,9 +11,15 @@ builder.Services.AddSingleton<Authority>();
 builder.Services.AddSingleton<DalberoCA_WSE_inner>();
 var app = builder.Build();
 var soap = (IApplicationBuilder)app;
-soap.UseSoapEndpoint<ESignWSE>(o => { o.Path = "/ESignWSE/esignwse.asmx"; o.SoapSerializer = SoapSerializer.XmlSerializer; o.EncoderOptions = new[] { new SoapEncoderOptions { MessageVersion = System.ServiceModel.Channels.MessageVersion.Soap11 } }; });
-soap.UseSoapEndpoint<Authority>(o => { o.Path = "/CAAuthority/Authority.asmx"; o.SoapSerializer = SoapSerializer.XmlSerializer; o.EncoderOptions = new[] { new SoapEncoderOptions { MessageVersion = System.ServiceModel.Channels.MessageVersion.Soap11 } }; });
-soap.UseSoapEndpoint<DalberoCA_WSE_inner>(o => { o.Path = "/CA_WSE_inner/DalberoCA_WSE_inner.asmx"; o.SoapSerializer = SoapSerializer.XmlSerializer; o.EncoderOptions = new[] { new SoapEncoderOptions { MessageVersion = System.ServiceModel.Channels.MessageVersion.Soap11 } }; });
+void Serve<T>(string path) where T : class => soap.UseSoapEndpoint<T>(o =>
+{
+    o.Path = path;
+    o.SoapSerializer = SoapSerializer.XmlSerializer;
+    o.EncoderOptions = new[] { new SoapEncoderOptions { MessageVersion = System.ServiceModel.Channels.MessageVersion.Soap11 } };
+});
+Serve<ESignWSE>("/ESignWSE/esignwse.asmx");
+Serve<Authority>("/CAAuthority/Authority.asmx");
+Serve<DalberoCA_WSE_inner>("/CA_WSE_inner/DalberoCA_WSE_inner.asmx");
 app.MapGet("/", () => "stand-in servers");
 app.Run();
 
