@@ -48,6 +48,14 @@ namespace Stubs
             }
         }
 
+        /// <summary>What the CA publishes for its users to trust it: its certificate, or its (empty) revocation list.</summary>
+        internal static byte[] Published(bool revocationList)
+        {
+            using X509Certificate2 ca = CaCertificate();
+            if (!revocationList) return ca.RawData;
+            return new CertificateRevocationListBuilder().Build(ca, System.Numerics.BigInteger.One, ca.NotAfter, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        }
+
         /// <summary>The stand-in's own CA certificate with its key, made on first use.</summary>
         static X509Certificate2 CaCertificate()
         {

@@ -1,6 +1,7 @@
 // Stand-in servers (not the real ones): the eSign server (ESignWSE) and the CA server (Authority,
 // DalberoCA_WSE_inner) that the control calls, serving the SOAP contract of services.md on their own
 // data: the users in users.xml, the documents in documents/ (named by GUID), and what they record in data/.
+// The CA's certificate and revocation list are published under /CertEnroll/ for its users to trust it.
 using SoapCore;
 using Stubs;
 
@@ -21,6 +22,8 @@ Serve<ESignWSE>("/ESignWSE/esignwse.asmx");
 Serve<Authority>("/CAAuthority/Authority.asmx");
 Serve<DalberoCA_WSE_inner>("/CA_WSE_inner/DalberoCA_WSE_inner.asmx");
 app.MapGet("/", () => "stand-in servers");
+app.MapGet("/CertEnroll/DalberoCA.cer", () => Results.Bytes(DalberoCA_WSE_inner.Published(false), "application/pkix-cert"));
+app.MapGet("/CertEnroll/DalberoCA.crl", () => Results.Bytes(DalberoCA_WSE_inner.Published(true), "application/pkix-crl"));
 app.Run();
 
 namespace Stubs

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 using Com.Dalbero.Ca.CA_WSE_inner;
@@ -14,7 +15,8 @@ namespace PdfSigner.Tests
 {
     /// <summary>
     /// A signing certificate for User (in the tests' own HOME, test.runsettings), issued
-    /// by the CA stand-in through the project's proxy and imported with certmgr.
+    /// by the CA stand-in through the project's proxy and imported with certmgr; the CA's
+    /// certificate and revocation list, which the stand-in publishes, are trusted.
     /// </summary>
     public class SignerFixture
     {
@@ -30,6 +32,28 @@ namespace PdfSigner.Tests
                 "xiaoming.wang@dalbero.example", "王小明", User, "1", "1", Password);
             Pfx = Path.Combine(home, User + ".pfx");
             File.WriteAllBytes(Pfx, Convert.FromBase64String(cert));
+
+            string trust = Path.Combine(home, ".config", ".mono", "certs", "Trust");
+            if (Directory.Exists(trust)) Directory.Delete(trust, true);
+            using (WebClient web = new WebClient())
+            {
+                web.DownloadFile("http://ca-int.example/CertEnroll/DalberoCA.cer", Path.Combine(home, "DalberoCA.cer"));
+                web.DownloadFile("http://ca-int.example/CertEnroll/DalberoCA.crl", Path.Combine(home, "DalberoCA.crl"));
+            }
+            Certmgr("-add -c Trust " + Path.Combine(home, "DalberoCA.cer"));
+            Certmgr("-add -crl Trust " + Path.Combine(home, "DalberoCA.crl"));
+        }
+
+        static void Certmgr(string arguments)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("certmgr", arguments);
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            using (Process p = Process.Start(start))
+            {
+                p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+            }
         }
 
         public static X509Certificate2[] StoreCertificates()
@@ -53,14 +77,7 @@ namespace PdfSigner.Tests
         public void ResetStore()
         {
             ClearStore();
-            ProcessStartInfo start = new ProcessStartInfo("certmgr", "-add -c -p " + Password + " My " + Pfx);
-            start.UseShellExecute = false;
-            start.RedirectStandardOutput = true;
-            using (Process p = Process.Start(start))
-            {
-                p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-            }
+            Certmgr("-add -c -p " + Password + " My " + Pfx);
             Assert.Contains(StoreCertificates(), c => c.HasPrivateKey);
         }
 
