@@ -399,6 +399,8 @@ namespace Com.Dalbero.Ca.Esign
             try
             {
                 X509Certificate2 cert = GetCertificate();
+                if (cert == null)
+                    throw new Exception("CertState:" + CertState);
                 string SerialNumber = "";
                 byte[] serialNum = cert.GetSerialNumber();
                 string serialNumString = cert.GetSerialNumberString();
@@ -434,6 +436,8 @@ namespace Com.Dalbero.Ca.Esign
             try
             {
                 X509Certificate2 cert = GetCertificate();
+                if (cert == null)
+                    throw new Exception("CertState:" + CertState);
                 string SerialNumber = "";
                 byte[] serialNum = cert.GetSerialNumber();
                 string serialNumString = cert.GetSerialNumberString();
@@ -480,6 +484,8 @@ namespace Com.Dalbero.Ca.Esign
             try
             {
                 X509Certificate2 cert = GetCertificate(sRealname);
+                if (cert == null)
+                    throw new Exception("CertState:" + CertState);
                 string SerialNumber = "";
                 byte[] serialNum = cert.GetSerialNumber();
                 string serialNumString = cert.GetSerialNumberString();
@@ -527,6 +533,8 @@ namespace Com.Dalbero.Ca.Esign
             try
             {
                 X509Certificate2 cert = GetCertificate(sRealname, sIssuer);
+                if (cert == null)
+                    throw new Exception("CertState:" + CertState);
                 string SerialNumber = "";
                 byte[] serialNum = cert.GetSerialNumber();
                 string serialNumString = cert.GetSerialNumberString();
@@ -731,7 +739,7 @@ namespace Com.Dalbero.Ca.Esign
                 }
 
                 X509Certificate2 cert = new X509Certificate2(CertData,
-                    Pwd, X509KeyStorageFlags.Exportable);
+                    Pwd, X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
                 store.Add(cert);
                 store.Close();
                 return true;
@@ -882,6 +890,8 @@ namespace Com.Dalbero.Ca.Esign
         {
 
             X509Certificate2 cert = GetCertificate();
+            if (cert == null)
+                return "CertState:" + CertState;
             return UpdateCertificate(cert.SerialNumber);
         }
 
@@ -1099,8 +1109,8 @@ namespace Com.Dalbero.Ca.Esign
                 string sPublisher = string.Empty;
                 string sThumbprint = string.Empty;
 
-                // Verify signature. Throw if message not valid.
-                signedCms.CheckSignature(true);
+                // Verify signature and the signer's certificate chain. Throw if message not valid.
+                signedCms.CheckSignature(false);
 
                 X509Certificate2Enumerator enumerator = signedCms.Certificates.GetEnumerator();
 
@@ -1162,6 +1172,9 @@ namespace Com.Dalbero.Ca.Esign
                 }
                 else
                 {
+                    Array.Resize(ref keyArray, 8);
+                    des.Key = keyArray;
+                    des.IV = keyArray;
                 }
             else
             {
@@ -1201,6 +1214,9 @@ namespace Com.Dalbero.Ca.Esign
                 }
                 else
                 {
+                    Array.Resize(ref keyArray, 8);
+                    des.Key = keyArray;
+                    des.IV = keyArray;
                 }
             else
             {

@@ -94,7 +94,8 @@ namespace Com.Dalbero.Ca.Esign.PdfSigner
             RegistryKey regKey = Registry.ClassesRoot.OpenSubKey(sb.ToString(), true);
             regKey.DeleteSubKey("Control", false);
             RegistryKey insprocSvr32 = regKey.OpenSubKey("InprocServer32", true);
-            regKey.DeleteSubKey("CodeBase", false);
+            insprocSvr32.DeleteValue("CodeBase", false);
+            insprocSvr32.Close();
             regKey.Close();
         }
 
@@ -546,7 +547,7 @@ namespace Com.Dalbero.Ca.Esign.PdfSigner
         /// <returns>返回為序列化為base64string的SignedCms對象，調用該返回結果集需要反序列化為SignedCms對象，才能獲得相關簽名信息。</returns>
         public string SignMsgHash(string msg)
         {
-            byte[] contentBytes = Encoding.UTF8.GetBytes(msg.GetHashCode().ToString());
+            byte[] contentBytes = Encoding.UTF8.GetBytes(Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(msg))));
             byte[] bytes = Certificate.SignMsg(contentBytes);
             return Convert.ToBase64String(bytes);
         }
@@ -558,7 +559,7 @@ namespace Com.Dalbero.Ca.Esign.PdfSigner
         /// <returns>返回為序列化為base64string的SignedCms對象，調用該返回結果集需要反序列化為SignedCms對象，才能獲得相關簽名信息。</returns>
         public string SignMsgHash2(string msg, string Realname)
         {
-            byte[] contentBytes = Encoding.UTF8.GetBytes(msg.GetHashCode().ToString());
+            byte[] contentBytes = Encoding.UTF8.GetBytes(Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(msg))));
             byte[] bytes = Certificate.SignMsg2(contentBytes, Realname);
             return Convert.ToBase64String(bytes);
         }
@@ -570,7 +571,7 @@ namespace Com.Dalbero.Ca.Esign.PdfSigner
         /// <returns>返回為序列化為base64string的SignedCms對象，調用該返回結果集需要反序列化為SignedCms對象，才能獲得相關簽名信息。</returns>
         public string SignMsgHash3(string msg, string Realname, string Issuer)
         {
-            byte[] contentBytes = Encoding.UTF8.GetBytes(msg.GetHashCode().ToString());
+            byte[] contentBytes = Encoding.UTF8.GetBytes(Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(msg))));
             byte[] bytes = Certificate.SignMsg3(contentBytes, Realname, Issuer);
             return Convert.ToBase64String(bytes);
         }
@@ -617,7 +618,7 @@ namespace Com.Dalbero.Ca.Esign.PdfSigner
                         hashcodestr = TEMP[i].ToString().Replace("MsgHashCode=", "");
                     }
                 }
-                if (Msg.GetHashCode().ToString() == hashcodestr)
+                if (Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(Msg))) == hashcodestr)
                 {
                     retMsg = retMsg.Replace("MsgHashCode="+ hashcodestr+",","");
                 }

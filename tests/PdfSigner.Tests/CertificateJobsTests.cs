@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Reflection;
+using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -38,21 +40,32 @@ namespace PdfSigner.Tests
             Assert.Contains("CN=" + SignerFixture.User + "^Publisher=Dalbero CA^SN=" + cert.SerialNumber + "^", info);
             Assert.EndsWith("^Thumbprint=" + cert.Thumbprint, info);
 
-            string missing = "";
-            var captions = SignerFixture.ClosingForms(() => missing = signer.SignInNew2("NOBODY"));
+            string missing = "", text = null;
+            var captions = SignerFixture.ClosingForms(() => missing = signer.SignInNew2("NOBODY"), f =>
+            {
+                // Mono's message box keeps its text in msgbox_text.
+                text = (string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+                return true;
+            });
             Assert.Null(missing);
             Assert.Equal(new[] { "eSignX簽核引擎友情提醒--憑證錯誤" }, captions);
+            Assert.Equal("讀取憑證相關信息失敗!CertState:3", text);
+        }
+
+        static string HashOf(string msg)
+        {
+            return Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(msg)));
         }
 
         [Fact]
-        public void SignMsgHashSignsTheMessagesHashCode()
+        public void SignMsgHashSignsTheMessagesHash()
         {
             byte[] encoded = Convert.FromBase64String(new Signer().SignMsgHash3("hello", SignerFixture.User, "Dalbero CA"));
 
             SignedCms cms = new SignedCms();
             cms.Decode(encoded);
             cms.CheckSignature(true);
-            Assert.Equal("hello".GetHashCode().ToString(), Encoding.UTF8.GetString(cms.ContentInfo.Content));
+            Assert.Equal(HashOf("hello"), Encoding.UTF8.GetString(cms.ContentInfo.Content));
             Assert.Equal(Installed(SignerFixture.User).Thumbprint, cms.SignerInfos[0].Certificate.Thumbprint);
         }
 
@@ -64,20 +77,35 @@ namespace PdfSigner.Tests
             string orig;
 
             Assert.True(signer.VerifyMsgHash(signed, out orig));
-            Assert.StartsWith("MsgHashCode=" + "approve order 1001".GetHashCode() + ",SubjectName=", orig);
+            Assert.StartsWith("MsgHashCode=" + HashOf("approve order 1001") + ",SubjectName=", orig);
             Assert.Contains("CN=" + SignerFixture.User, orig);
             Assert.StartsWith("SubjectName=", signer.VerifyMsgHashStr(signed, "approve order 1001"));
             Assert.Equal("Error", signer.VerifyMsgHashStr(signed, "approve order 1002"));
 
-            // Changes one digit of the signed content, so the signature no longer matches it.
+            // Changes one character of the signed content, so the signature no longer matches it.
             byte[] bytes = Convert.FromBase64String(signed);
-            byte[] content = Encoding.UTF8.GetBytes("approve order 1001".GetHashCode().ToString());
+            byte[] content = Encoding.UTF8.GetBytes(HashOf("approve order 1001"));
             int at = Enumerable.Range(0, bytes.Length - content.Length).First(i => bytes.Skip(i).Take(content.Length).SequenceEqual(content));
             bytes[at + content.Length - 1] = (byte)(bytes[at + content.Length - 1] == '1' ? '2' : '1');
             string tampered = Convert.ToBase64String(bytes);
             Assert.False(signer.VerifyMsgHash(tampered, out orig));
             Assert.Null(orig);
             Assert.Equal("False", signer.VerifyMsgHashStr(tampered, "approve order 1001"));
+
+            // Without the Dalbero CA among the trusted roots, the signer's certificate is not trusted.
+            X509Store roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            roots.Open(OpenFlags.ReadWrite);
+            X509Certificate2 ca = roots.Certificates.Find(X509FindType.FindBySubjectName, "Dalbero CA", false)[0];
+            roots.Remove(ca);
+            try
+            {
+                Assert.False(signer.VerifyMsgHash(signed, out orig));
+            }
+            finally
+            {
+                roots.Add(ca);
+                roots.Close();
+            }
         }
 
         [Fact]
@@ -124,7 +152,10 @@ namespace PdfSigner.Tests
             Assert.Equal("OK", signer.UpdateCertificate(old));
             Assert.NotEqual(old, Installed(OtherUser).SerialNumber);
 
+            // Under Mono the installed certificate has no private key, so none can be selected.
             SignerFixture.ClearStore();
+            Assert.True(signer.installCert(OtherUser, "pw1"));
+            Assert.Equal("CertState:7", signer.UpdateSelectedCert());
             fixture.ResetStore();
             string signing = Installed(SignerFixture.User).SerialNumber;
             Assert.Equal("OK", signer.UpdateSelectedCert());
