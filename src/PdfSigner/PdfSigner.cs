@@ -540,6 +540,13 @@ namespace Com.Dalbero.Ca.Esign.PdfSigner
             return false;
         }
         /// <summary>
+        /// The message's SHA-256 digest in base64: what the SignMsgHash methods sign and VerifyMsgHashStr compares.
+        /// </summary>
+        private static string MsgHashCode(string msg)
+        {
+            return Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(msg)));
+        }
+        /// <summary>
         /// 一般訊息摘要的簽章方法。
         /// </summary>
         /// <param name="msg">需要簽署的訊息</param>
@@ -547,7 +554,7 @@ namespace Com.Dalbero.Ca.Esign.PdfSigner
         /// <returns>返回為序列化為base64string的SignedCms對象，調用該返回結果集需要反序列化為SignedCms對象，才能獲得相關簽名信息。</returns>
         public string SignMsgHash(string msg)
         {
-            byte[] contentBytes = Encoding.UTF8.GetBytes(Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(msg))));
+            byte[] contentBytes = Encoding.UTF8.GetBytes(MsgHashCode(msg));
             byte[] bytes = Certificate.SignMsg(contentBytes);
             return Convert.ToBase64String(bytes);
         }
@@ -559,7 +566,7 @@ namespace Com.Dalbero.Ca.Esign.PdfSigner
         /// <returns>返回為序列化為base64string的SignedCms對象，調用該返回結果集需要反序列化為SignedCms對象，才能獲得相關簽名信息。</returns>
         public string SignMsgHash2(string msg, string Realname)
         {
-            byte[] contentBytes = Encoding.UTF8.GetBytes(Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(msg))));
+            byte[] contentBytes = Encoding.UTF8.GetBytes(MsgHashCode(msg));
             byte[] bytes = Certificate.SignMsg2(contentBytes, Realname);
             return Convert.ToBase64String(bytes);
         }
@@ -571,7 +578,7 @@ namespace Com.Dalbero.Ca.Esign.PdfSigner
         /// <returns>返回為序列化為base64string的SignedCms對象，調用該返回結果集需要反序列化為SignedCms對象，才能獲得相關簽名信息。</returns>
         public string SignMsgHash3(string msg, string Realname, string Issuer)
         {
-            byte[] contentBytes = Encoding.UTF8.GetBytes(Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(msg))));
+            byte[] contentBytes = Encoding.UTF8.GetBytes(MsgHashCode(msg));
             byte[] bytes = Certificate.SignMsg3(contentBytes, Realname, Issuer);
             return Convert.ToBase64String(bytes);
         }
@@ -618,7 +625,7 @@ namespace Com.Dalbero.Ca.Esign.PdfSigner
                         hashcodestr = TEMP[i].ToString().Replace("MsgHashCode=", "");
                     }
                 }
-                if (Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(Msg))) == hashcodestr)
+                if (MsgHashCode(Msg) == hashcodestr)
                 {
                     retMsg = retMsg.Replace("MsgHashCode="+ hashcodestr+",","");
                 }
