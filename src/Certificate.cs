@@ -11,13 +11,10 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.Xml;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Xml;
 using eSignXEngine;
 using Signature = eSignXEngine.Signature;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using System.Windows.Forms;
 using Com.Dalbero.Ca.CAAuthority;
 using Com.Dalbero.Ca.CA_WSE_inner;
 using Com.Dalbero.Ca.Esign.Properties;
@@ -47,13 +44,13 @@ namespace Com.Dalbero.Ca.Esign
             store.Open(OpenFlags.ReadOnly);
             X509Certificate2Collection collection = new X509Certificate2Collection();
 
-            bool IsOldCert;
+            bool IsNotExpired;
             foreach (X509Certificate2 o in store.Certificates)
             {
-                IsOldCert =o.NotAfter.Subtract(DateTime.Today).Days > 0;
+                IsNotExpired =o.NotAfter.Subtract(DateTime.Today).Days > 0;
                 if (o.GetNameInfo(X509NameType.SimpleName, true) == "Dalbero CA")
                 {
-                    if (IsOldCert)
+                    if (IsNotExpired)
                     {
                         collection.Add(o);
                     }
@@ -403,17 +400,14 @@ namespace Com.Dalbero.Ca.Esign
                     throw new Exception("CertState:" + CertState);
                 string SerialNumber = "";
                 byte[] serialNum = cert.GetSerialNumber();
-                string serialNumString = cert.GetSerialNumberString();
                 for (int i = serialNum.Length - 1; i >= 0; i--)
                 {
                     string s = serialNum[i].ToString("X").PadLeft(2, '0');
                     SerialNumber += s;
                 }
-                string publicKey = cert.GetPublicKeyString();
                 string certName = cert.Subject;
                 string effectiveDate = cert.GetEffectiveDateString();
                 string expirationDate = cert.GetExpirationDateString();
-                string rawData = Convert.ToBase64String(cert.GetRawCertData());
                 string publisher = cert.GetNameInfo(X509NameType.SimpleName, true);
                 string thumbprint = cert.Thumbprint;
                 string resultInfo = certName + ",Publisher=" + publisher + ",SN=" + SerialNumber + ",EffectiveDate=" + effectiveDate + ",ExpirationDate=" + expirationDate + ",Thumbprint=" + thumbprint;
@@ -440,13 +434,11 @@ namespace Com.Dalbero.Ca.Esign
                     throw new Exception("CertState:" + CertState);
                 string SerialNumber = "";
                 byte[] serialNum = cert.GetSerialNumber();
-                string serialNumString = cert.GetSerialNumberString();
                 for (int i = serialNum.Length - 1; i >= 0; i--)
                 {
                     string s = serialNum[i].ToString("X").PadLeft(2, '0');
                     SerialNumber += s;
                 }
-                string publicKey = cert.GetPublicKeyString();
                 string certName = cert.Subject;
                 var regEx = new Regex("\".*,.*\"");
                 var matchPart = regEx.Match(certName);
@@ -460,7 +452,6 @@ namespace Com.Dalbero.Ca.Esign
                 }
                 string effectiveDate = cert.GetEffectiveDateString();
                 string expirationDate = cert.GetExpirationDateString();
-                string rawData = Convert.ToBase64String(cert.GetRawCertData());
                 string publisher = cert.GetNameInfo(X509NameType.SimpleName, true);
                 string thumbprint = cert.Thumbprint;
                 string resultInfo = certName + "^Publisher=" + publisher + "^SN=" + SerialNumber + "^EffectiveDate=" + effectiveDate + "^ExpirationDate=" + expirationDate + "^Thumbprint=" + thumbprint;
@@ -488,13 +479,11 @@ namespace Com.Dalbero.Ca.Esign
                     throw new Exception("CertState:" + CertState);
                 string SerialNumber = "";
                 byte[] serialNum = cert.GetSerialNumber();
-                string serialNumString = cert.GetSerialNumberString();
                 for (int i = serialNum.Length - 1; i >= 0; i--)
                 {
                     string s = serialNum[i].ToString("X").PadLeft(2, '0');
                     SerialNumber += s;
                 }
-                string publicKey = cert.GetPublicKeyString();
                 string certName = cert.Subject;
                 var regEx = new Regex("\".*,.*\"");
                 var matchPart = regEx.Match(certName);
@@ -508,7 +497,6 @@ namespace Com.Dalbero.Ca.Esign
                 }
                 string effectiveDate = cert.GetEffectiveDateString();
                 string expirationDate = cert.GetExpirationDateString();
-                string rawData = Convert.ToBase64String(cert.GetRawCertData());
                 string publisher = cert.GetNameInfo(X509NameType.SimpleName, true);
                 string thumbprint = cert.Thumbprint;
                 string resultInfo = certName + "^Publisher=" + publisher + "^SN=" + SerialNumber + "^EffectiveDate=" + effectiveDate + "^ExpirationDate=" + expirationDate + "^Thumbprint=" + thumbprint;
@@ -537,13 +525,11 @@ namespace Com.Dalbero.Ca.Esign
                     throw new Exception("CertState:" + CertState);
                 string SerialNumber = "";
                 byte[] serialNum = cert.GetSerialNumber();
-                string serialNumString = cert.GetSerialNumberString();
                 for (int i = serialNum.Length - 1; i >= 0; i--)
                 {
                     string s = serialNum[i].ToString("X").PadLeft(2, '0');
                     SerialNumber += s;
                 }
-                string publicKey = cert.GetPublicKeyString();
                 string certName = cert.Subject;
                 var regEx = new Regex("\".*,.*\"");
                 var matchPart = regEx.Match(certName);
@@ -557,8 +543,6 @@ namespace Com.Dalbero.Ca.Esign
                 }
                 string effectiveDate = cert.GetEffectiveDateString();
                 string expirationDate = cert.GetExpirationDateString();
-                string rawData = Convert.ToBase64String(cert.GetRawCertData());
-                string publisher = cert.GetNameInfo(X509NameType.SimpleName, true);
                 string thumbprint = cert.Thumbprint;
                 string resultInfo = certName + "^Publisher=" + sIssuer + "^SN=" + SerialNumber + "^EffectiveDate=" + effectiveDate + "^ExpirationDate=" + expirationDate + "^Thumbprint=" + thumbprint;
                 return resultInfo;
@@ -581,10 +565,10 @@ namespace Com.Dalbero.Ca.Esign
                 string rule = "(OU=\\\".*\\\")|(O=\\\".*\\\")";
                 regEx = new Regex(rule);
                 matchPart = regEx.Match(sCertNames);
-                string HasModifyOU = matchPart.Value.Replace(", OU=", "^ OU=").Replace(", O=", "^ O=").Replace("\"", "").Replace("\\", "");
+                string ModifiedOU = matchPart.Value.Replace(", OU=", "^ OU=").Replace(", O=", "^ O=").Replace("\"", "").Replace("\\", "");
                 string certname_Rep = sCertNames.Replace(matchPart.Value, "###");
                 certname_Rep = certname_Rep.Replace(",", "^");
-                string NewCertName = certname_Rep.Replace("###", HasModifyOU);
+                string NewCertName = certname_Rep.Replace("###", ModifiedOU);
                 return NewCertName;
             }
             catch (Exception ex)
@@ -622,9 +606,6 @@ namespace Com.Dalbero.Ca.Esign
                 }
 
                 string certUserName = cert.GetNameInfo(X509NameType.SimpleName, false).ToUpper();
-                string serialNumber = cert.SerialNumber + "";
-                string thumbprint = cert.Thumbprint;
-                DateTime expireDate = cert.NotAfter;
 
                 //增加全局记录
 
@@ -834,8 +815,8 @@ namespace Com.Dalbero.Ca.Esign
                 store.Open(OpenFlags.ReadOnly);
                 foreach (X509Certificate2 o in store.Certificates)
                 {
-                    string cn = o.SerialNumber;
-                    if (cn == SN)
+                    string serialNumber = o.SerialNumber;
+                    if (serialNumber == SN)
                     {
                         string userName = o.GetNameInfo(X509NameType.SimpleName, false);
 
@@ -968,7 +949,7 @@ namespace Com.Dalbero.Ca.Esign
             }
         }
 
-        public static string InportCertInfo(string empno, string mail, string realname)
+        public static string ImportCertInfo(string empno, string mail, string realname)
         {
 
             //更改获取证书方式  直接从CA系统获取
@@ -1107,7 +1088,6 @@ namespace Com.Dalbero.Ca.Esign
             {
                 string sPublicKey = string.Empty;
                 string sPublisher = string.Empty;
-                string sThumbprint = string.Empty;
 
                 // Verify signature and the signer's certificate chain. Throw if message not valid.
                 signedCms.CheckSignature(false);
@@ -1119,7 +1099,6 @@ namespace Com.Dalbero.Ca.Esign
                     X509Certificate2 xc = enumerator.Current;
                     sPublisher = xc.SubjectName.Name;
                     sPublicKey = xc.GetPublicKeyString();
-                    sThumbprint = xc.Thumbprint;
                 }
 
                 origMsg = "MsgHashCode=" + System.Text.Encoding.UTF8.GetString(signedCms.ContentInfo.Content) + ",SubjectName=" + sPublisher + ",PublicKey=" + sPublicKey;
@@ -1141,13 +1120,11 @@ namespace Com.Dalbero.Ca.Esign
             byte[] SignMessage = null;
             try
             {
-                X509Certificate2 currentCert = myCert;
-
                 ContentInfo contentInfo = new ContentInfo(sMessage);
 
                 SignedCms signedCms = new SignedCms(contentInfo);
 
-                CmsSigner signer = new CmsSigner(currentCert);
+                CmsSigner signer = new CmsSigner(myCert);
 
                 signedCms.ComputeSignature(signer);
                 SignMessage = signedCms.Encode();
@@ -1192,7 +1169,6 @@ namespace Com.Dalbero.Ca.Esign
                 ret.AppendFormat("{0:X2}", b);
             }
 
-            ret.ToString();
             return ret.ToString();
         }
 
@@ -1228,10 +1204,6 @@ namespace Com.Dalbero.Ca.Esign
             CryptoStream cs = new CryptoStream(ms, des.CreateDecryptor(), CryptoStreamMode.Write);
             cs.Write(inputByteArray, 0, inputByteArray.Length);
             cs.FlushFinalBlock();
-            StringBuilder ret = new StringBuilder();
-
-            ret.ToString();
-
             return Encoding.Default.GetString(ms.ToArray());
         }
 

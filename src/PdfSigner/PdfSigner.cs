@@ -808,7 +808,7 @@ namespace Com.Dalbero.Ca.Esign.PdfSigner
         public string InstallCertsInfo(string empno,string mail,string realname)
         {
             Certificate._SelectAddress = _SelectAddress;
-            return Certificate.InportCertInfo(empno , mail , realname);
+            return Certificate.ImportCertInfo(empno , mail , realname);
         }
     }
 }
