@@ -93,9 +93,9 @@ namespace Com.Dalbero.Ca.Esign.PdfSigner
             sb.Replace(@"HKEY_CLASSES_ROOT\", "");
             RegistryKey regKey = Registry.ClassesRoot.OpenSubKey(sb.ToString(), true);
             regKey.DeleteSubKey("Control", false);
-            RegistryKey insprocSvr32 = regKey.OpenSubKey("InprocServer32", true);
-            insprocSvr32.DeleteValue("CodeBase", false);
-            insprocSvr32.Close();
+            RegistryKey inprocSvr32 = regKey.OpenSubKey("InprocServer32", true);
+            inprocSvr32.DeleteValue("CodeBase", false);
+            inprocSvr32.Close();
             regKey.Close();
         }
 
@@ -210,7 +210,7 @@ namespace Com.Dalbero.Ca.Esign.PdfSigner
             }
             catch (Exception e)
             {
-                System.Windows.Forms.MessageBox.Show("讀取憑證相關信息失敗!" + e.Message.ToString(), "eSignX簽核引擎友情提醒--憑證錯誤", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
+                System.Windows.Forms.MessageBox.Show("讀取憑證相關信息失敗!" + e.Message, "eSignX簽核引擎友情提醒--憑證錯誤", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
             }
             return certName;
         }
@@ -229,7 +229,7 @@ namespace Com.Dalbero.Ca.Esign.PdfSigner
             }
             catch (Exception e)
             {
-                System.Windows.Forms.MessageBox.Show("讀取憑證相關信息失敗!" + e.Message.ToString(), "eSignX簽核引擎友情提醒--憑證錯誤", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
+                System.Windows.Forms.MessageBox.Show("讀取憑證相關信息失敗!" + e.Message, "eSignX簽核引擎友情提醒--憑證錯誤", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
             }
             return certName;
         }
@@ -248,7 +248,7 @@ namespace Com.Dalbero.Ca.Esign.PdfSigner
             }
             catch (Exception e)
             {
-                System.Windows.Forms.MessageBox.Show("讀取憑證相關信息失敗!" + e.Message.ToString(), "eSignX簽核引擎友情提醒--憑證錯誤", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
+                System.Windows.Forms.MessageBox.Show("讀取憑證相關信息失敗!" + e.Message, "eSignX簽核引擎友情提醒--憑證錯誤", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
             }
             return certName;
         }
@@ -267,7 +267,7 @@ namespace Com.Dalbero.Ca.Esign.PdfSigner
             }
             catch (Exception e)
             {
-                System.Windows.Forms.MessageBox.Show("讀取憑證相關信息失敗!" + e.Message.ToString(), "eSignX簽核引擎友情提醒--憑證錯誤", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
+                System.Windows.Forms.MessageBox.Show("讀取憑證相關信息失敗!" + e.Message, "eSignX簽核引擎友情提醒--憑證錯誤", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
             }
             return certName;
         }
@@ -313,20 +313,20 @@ namespace Com.Dalbero.Ca.Esign.PdfSigner
             {
                 //先進行解碼
                 byte[] bytes = Convert.FromBase64String(sData);
-                string v_SignErrUrl = System.Text.Encoding.Default.GetString(bytes);
-                if (string.IsNullOrEmpty(v_SignErrUrl)) { return ""; }
+                string sVerInfo = System.Text.Encoding.Default.GetString(bytes);
+                if (string.IsNullOrEmpty(sVerInfo)) { return ""; }
                 string[] tmp;
-                tmp = v_SignErrUrl.Split(',');
+                tmp = sVerInfo.Split(',');
                 if (tmp.Length != 3) { return ""; }
 
                 //讀取當前版本號
                 Assembly myAssembly = Assembly.GetExecutingAssembly();
-                AssemblyName mAssemblRef = myAssembly.GetName();
+                AssemblyName myAssemblyName = myAssembly.GetName();
                 //不判斷主版本號直接進行匹配版本號包括修改號
-                System.Version v_SignErrUrls = mAssemblRef.Version;
+                System.Version myVersion = myAssemblyName.Version;
                 if (tmp[0] == "1.0.0") { return ""; }
-                string v_SignErrUrl2 = v_SignErrUrls.Major + "." + v_SignErrUrls.Minor + '.' + v_SignErrUrls.Build ;
-                if (tmp[0] !=v_SignErrUrl2)
+                string sMyVersion = myVersion.Major + "." + myVersion.Minor + '.' + myVersion.Build ;
+                if (tmp[0] !=sMyVersion)
                 {
                     //返回更新url
                     return tmp[1]; 
@@ -618,11 +618,11 @@ namespace Com.Dalbero.Ca.Esign.PdfSigner
             if (Certificate.VerifyMsg(System.Convert.FromBase64String(encodedSignedCms), out retMsg))
             {
                 string hashcodestr = string.Empty;
-                string[] TEMP = retMsg.Split(',');
-                for(int i = 0; i < TEMP.Length;i++){
-                    if (TEMP[i].ToString().StartsWith("MsgHashCode="))
+                string[] retParts = retMsg.Split(',');
+                for(int i = 0; i < retParts.Length;i++){
+                    if (retParts[i].StartsWith("MsgHashCode="))
                     {
-                        hashcodestr = TEMP[i].ToString().Replace("MsgHashCode=", "");
+                        hashcodestr = retParts[i].Replace("MsgHashCode=", "");
                     }
                 }
                 if (MsgHashCode(Msg) == hashcodestr)
@@ -662,9 +662,9 @@ namespace Com.Dalbero.Ca.Esign.PdfSigner
                 }
                 this._CheckFileID = true;
             }
-            catch (Exception run)
+            catch (Exception ex)
             {
-                System.Windows.Forms.MessageBox.Show("簽核文件參數錯誤:'" + fileIds + "'\n" + run.Message.Replace("GUID", "簽核文件參數"), "eSignX簽核引擎友情提醒--調用eSignX參數錯誤");
+                System.Windows.Forms.MessageBox.Show("簽核文件參數錯誤:'" + fileIds + "'\n" + ex.Message.Replace("GUID", "簽核文件參數"), "eSignX簽核引擎友情提醒--調用eSignX參數錯誤");
 
             }
             if (re_fileIds == null)
@@ -698,9 +698,8 @@ namespace Com.Dalbero.Ca.Esign.PdfSigner
 
                 
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string s1 = e.Message;
 				return false;
             }
         }
