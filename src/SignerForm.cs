@@ -510,8 +510,7 @@ namespace Com.Dalbero.Ca.Esign
                 string[] eachTag = strTag.Split(';');
                 string strFileIdArray = eachTag[0];
                 string strFieldNameArray = eachTag[1];
-                // SIGN_GO is 0, which is used here as the row index of the first row.
-                GoSignProcess(strFileIdArray, strFieldNameArray, SIGN_GO);
+                GoSignProcess(strFileIdArray, strFieldNameArray, 0);
             }
             catch (Exception ex)
             {
@@ -562,7 +561,7 @@ namespace Com.Dalbero.Ca.Esign
                 string[] eachTag = strTag.Split(';');
                 string strFileIdArray = eachTag[0];
                 string strFieldNameArray = eachTag[1];
-                GoSignProcess(strFileIdArray, strFieldNameArray, SIGN_GO);
+                GoSignProcess(strFileIdArray, strFieldNameArray, 0);
             }
             catch (Exception ex)
             {
@@ -616,7 +615,7 @@ namespace Com.Dalbero.Ca.Esign
                 string[] eachTag = strTag.Split(';');
                 string strFileIdArray = eachTag[0];
                 string strFieldNameArray = eachTag[1];
-                GoSignProcess(strFileIdArray, strFieldNameArray, SIGN_GO);
+                GoSignProcess(strFileIdArray, strFieldNameArray, 0);
             }
             catch (Exception ex)
             {
@@ -822,52 +821,52 @@ namespace Com.Dalbero.Ca.Esign
                     switch (e.SignStep)
                     {
                         case SignStep.Initializing:
-                            ChangeListViewStatus(e.RecordIndex, 1, 0);
+                            ChangeListViewStatus(e.RecordIndex, 1, SIGN_GO);
                             break;
                         case SignStep.FindedCertificate:
-                            ChangeListViewStatus(e.RecordIndex, 1, 0);
+                            ChangeListViewStatus(e.RecordIndex, 1, SIGN_GO);
                             break;
                         case SignStep.GetHash:
-                            // Each step marks the previous column OK (image 3) and the next column
-                            // running (image 0). Column 0 holds the row number, so the steps use
+                            // Each step marks the previous column SIGN_OK and the next column
+                            // SIGN_GO. Column 0 holds the row number, so the steps use
                             // columns 1 to 5.
-                            ChangeListViewStatus(e.RecordIndex, 1, 3);
-                            ChangeListViewStatus(e.RecordIndex, 2, 0);
+                            ChangeListViewStatus(e.RecordIndex, 1, SIGN_OK);
+                            ChangeListViewStatus(e.RecordIndex, 2, SIGN_GO);
                             break;
                         case SignStep.SignMsg:
-                            ChangeListViewStatus(e.RecordIndex, 2, 3);
-                            ChangeListViewStatus(e.RecordIndex, 3, 0);
+                            ChangeListViewStatus(e.RecordIndex, 2, SIGN_OK);
+                            ChangeListViewStatus(e.RecordIndex, 3, SIGN_GO);
                             break;
                         case SignStep.SetSignedMsg:
-                            ChangeListViewStatus(e.RecordIndex, 3, 3);
-                            ChangeListViewStatus(e.RecordIndex, 4, 0);
+                            ChangeListViewStatus(e.RecordIndex, 3, SIGN_OK);
+                            ChangeListViewStatus(e.RecordIndex, 4, SIGN_GO);
                             break;
                         case SignStep.Completed:
-                            ChangeListViewStatus(e.RecordIndex, 4, 3);
-                            ChangeListViewStatus(e.RecordIndex, 5, 3);
+                            ChangeListViewStatus(e.RecordIndex, 4, SIGN_OK);
+                            ChangeListViewStatus(e.RecordIndex, 5, SIGN_OK);
                             break;
                     }
                 }
                 if (e.SignStep == SignStep.Failed)
                 {
                     // On failure, CurrentStep tells which column was running, and that column is
-                    // painted with the error colour (image 2).
+                    // painted with SIGN_ERROR.
                     switch (e.CurrentStep)
                     {
                         case SignStep.Initializing:
-                            ChangeListViewStatus(e.RecordIndex, 1, 2);
+                            ChangeListViewStatus(e.RecordIndex, 1, SIGN_ERROR);
                             break;
                         case SignStep.FindedCertificate:
-                            ChangeListViewStatus(e.RecordIndex, 1, 2);
+                            ChangeListViewStatus(e.RecordIndex, 1, SIGN_ERROR);
                             break;
                         case SignStep.GetHash:
-                            ChangeListViewStatus(e.RecordIndex, 2, 2);
+                            ChangeListViewStatus(e.RecordIndex, 2, SIGN_ERROR);
                             break;
                         case SignStep.SignMsg:
-                            ChangeListViewStatus(e.RecordIndex, 3, 2);
+                            ChangeListViewStatus(e.RecordIndex, 3, SIGN_ERROR);
                             break;
                         case SignStep.SetSignedMsg:
-                            ChangeListViewStatus(e.RecordIndex, 4, 2);
+                            ChangeListViewStatus(e.RecordIndex, 4, SIGN_ERROR);
                             break;
                     }
                     OutputErrorMsg(e.Message);
